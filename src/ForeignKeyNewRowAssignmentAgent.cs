@@ -64,15 +64,14 @@ namespace Sage.Business.CRE
                     {
                         ForeignKeyConstraint fkc = (ForeignKeyConstraint)c;
 
-                        // Only single-column keys are filled, and they take the parent's first
-                        // column, not the constraint's related column, so the parent key must be
-                        // column 0.
+                        // Only single-column keys are filled, from the constraint's related
+                        // column of the parent's focused row.
                         if (fkc.RelatedTable.ExtendedProperties.ContainsKey(FOCUS_ROW) && fkc.RelatedTable.ExtendedProperties[FOCUS_ROW] != null)
                         {
                             //found single Foreign Key Constraint
                             if (fkc.Columns.GetLength(0) == 1)
                                 // assign foreign key column its parent row value
-                                e.Row[fkc.Columns[0]] = ((DataRow)fkc.RelatedTable.ExtendedProperties[FOCUS_ROW])[fkc.RelatedTable.Columns[0]];
+                                e.Row[fkc.Columns[0]] = ((DataRow)fkc.RelatedTable.ExtendedProperties[FOCUS_ROW])[fkc.RelatedColumns[0]];
                         }
                         else
                         {

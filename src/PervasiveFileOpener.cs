@@ -304,9 +304,11 @@ namespace Sage.Business.CRE
 			{ 
 				if (_bReserveFiles)
 				{
-					// Unlike OpenDataFile there is no check for an existing key, so reserving the
-					// same name twice makes the Hashtable throw an ArgumentException.
-					_fileInformation.Add(strFileName, _lastFileNum);
+					// Add the filename-filenum pair to the Hashtable unless it is already there
+					if (!_fileInformation.ContainsKey(strFileName))
+					{
+						_fileInformation.Add(strFileName, _lastFileNum);
+					}
 				}
 				else 
 				{

@@ -128,7 +128,7 @@ namespace Sage.Business.CRE
                             System.Collections.Hashtable hashDataSet = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, SQL), new string[] { "NewDataTable" });
                             System.Data.DataTable returnTable = (System.Data.DataTable)hashDataSet["NewDataTable"];
 
-                            if ((System.Int32)(returnTable.Rows[0][0]) > 0)
+                            if (Convert.ToInt32(returnTable.Rows[0][0]) > 0)
                             {
             //*****************************************************
             //	This is a duplicate key
