@@ -165,13 +165,13 @@ namespace Sage.AOF
 	/// <summary>
 	/// A command of a registered service: SQL, or an agent to activate.
 	/// </summary>
-	public class ServiceCommand
+	internal class ServiceCommand
 	{
 		public string Sql;
 		public Type AgentType;
 	}
 
-	public static class ServiceRegistry
+	internal static class ServiceRegistry
 	{
 		private static readonly Dictionary<string, Dictionary<string, ServiceCommand>> _services = new Dictionary<string, Dictionary<string, ServiceCommand>>();
 

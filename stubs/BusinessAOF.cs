@@ -28,7 +28,7 @@ namespace Sage.Business.AOF
 		/// </summary>
 		public static IConnectionInfo GetDefaultConnection(WorkingSet workingSet)
 		{
-			return CurrentConnectionInfo.GetAccountingInfo() ?? CurrentConnectionInfo.GetSystemInfo();
+			return CurrentConnectionInfo.Current();
 		}
 
 		public Hashtable ExecuteAndReturn(string serviceCommand, string[] returns)

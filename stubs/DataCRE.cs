@@ -71,6 +71,9 @@ namespace Sage.Data.CRE
 		public static IConnectionInfo GetSystemInfo() { return _system; }
 		public static void SetAccountingInfo(IConnectionInfo info) { _accounting = info; }
 		public static void SetSystemInfo(IConnectionInfo info) { _system = info; }
+
+		/// <summary>The accounting connection, else the system one.</summary>
+		internal static IConnectionInfo Current() { return _accounting ?? _system; }
 	}
 
 	internal class DataField : IDataField
@@ -128,7 +131,7 @@ namespace Sage.Data.CRE
 			IMetaDataTable cached;
 			if (_cache.TryGetValue(tableName, out cached))
 				return cached;
-			IConnectionInfo connection = Current();
+			IConnectionInfo connection = CurrentConnectionInfo.Current();
 			Hashtable parameters = new Hashtable();
 			parameters["@table"] = tableName;
 			DataTable columns = Sql.Fill(connection, "SELECT COLUMN_NAME, IS_NULLABLE, COLUMN_DEFAULT, DATA_TYPE, COLUMN_TYPE, CHARACTER_MAXIMUM_LENGTH, NUMERIC_PRECISION, NUMERIC_SCALE, COLUMN_COMMENT FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @table ORDER BY ORDINAL_POSITION", parameters);
@@ -181,7 +184,7 @@ namespace Sage.Data.CRE
 		/// </summary>
 		public static string Description(DataTable table)
 		{
-			IConnectionInfo connection = Current();
+			IConnectionInfo connection = CurrentConnectionInfo.Current();
 			if (connection != null)
 			{
 				Hashtable parameters = new Hashtable();
@@ -196,11 +199,6 @@ namespace Sage.Data.CRE
 		public static string FileName(DataTable table)
 		{
 			return table.TableName;
-		}
-
-		private static IConnectionInfo Current()
-		{
-			return CurrentConnectionInfo.GetAccountingInfo() ?? CurrentConnectionInfo.GetSystemInfo();
 		}
 
 		private static decimal Pow10(int exponent)

@@ -19,8 +19,8 @@ namespace Sage.Data.CRE
 
 	public class FileOpenerUtility
 	{
-		public const string Mark = "TSDF";
-		public const short Version = 1;
+		private const string Mark = "TSDF";
+		private const short Version = 1;
 
 		private class OpenFile
 		{

@@ -26,20 +26,21 @@ namespace Sage.Business.CRE.Tests
 			return agent;
 		}
 
-		private void Refused(string column, object value)
+		private RowColumnException Refused(string column, object value)
 		{
 			DataRow row = _table.Rows[0];
 			object before = row[column];
 			RowColumnException refused = Assert.Throws<RowColumnException>(() => row[column] = value);
 			Assert.Equal(column, refused.ColumnName);
 			Assert.Equal(before, row[column]);
+			return refused;
 		}
 
 		[Fact]
 		public void AgentRefusesWhatTheDictionaryForbids()
 		{
 			Activate();
-			Refused("Code", "ABCDEF");
+			Assert.Contains("Item code", Refused("Code", "ABCDEF").Message);
 			_table.Rows[0]["Code"] = "ABCDE";
 			Assert.Equal("ABCDE", _table.Rows[0]["Code"]);
 		}
@@ -54,8 +55,6 @@ namespace Sage.Business.CRE.Tests
 			Refused("Price", -999.991m);
 			_table.Rows[0]["Price"] = -999.99m;
 			_table.Rows[0]["Qty"] = DBNull.Value;
-			RowColumnException refused = Assert.Throws<RowColumnException>(() => _table.Rows[0]["Code"] = "TOOLONG");
-			Assert.Contains("Item code", refused.Message);
 		}
 
 		[Fact]
