@@ -254,10 +254,16 @@ namespace Sage.Business.CRE
 			{
 				if (_bReserveFiles)
 				{
-					// Add the filename-filenum pair to the Hashtable unless it is already there
+					// Add the filename-filenum pair to the Hashtable unless it is already there;
+					// then this open is closed and the reserved file number reported
 					if (!_fileInformation.ContainsKey(strFileName))
 					{
 						_fileInformation.Add(strFileName, _lastFileNum);
+					}
+					else
+					{
+						_fileOpener.CloseDataFile(_lastFileNum);
+						_lastFileNum = (short)_fileInformation[strFileName];
 					}
 				}
 				else
@@ -304,10 +310,16 @@ namespace Sage.Business.CRE
 			{ 
 				if (_bReserveFiles)
 				{
-					// Add the filename-filenum pair to the Hashtable unless it is already there
+					// Add the filename-filenum pair to the Hashtable unless it is already there;
+					// then this open is closed and the reserved file number reported
 					if (!_fileInformation.ContainsKey(strFileName))
 					{
 						_fileInformation.Add(strFileName, _lastFileNum);
+					}
+					else
+					{
+						_fileOpener.CloseDataFile(_lastFileNum);
+						_lastFileNum = (short)_fileInformation[strFileName];
 					}
 				}
 				else 

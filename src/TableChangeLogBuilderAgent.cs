@@ -295,7 +295,7 @@ namespace Sage.Business.CRE
                             {
                                 try
                                 {
-                                    if (int.Parse(strValueBefore) == 0)
+                                    if (decimal.Parse(strValueBefore) == 0)
                                         strValueBefore = string.Empty;
                                 }
                                 catch
@@ -448,6 +448,10 @@ namespace Sage.Business.CRE
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    rtfConverter.Dispose();
                 }
             }
             return unconvertedString;

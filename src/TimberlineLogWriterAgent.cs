@@ -51,6 +51,8 @@ namespace Sage.Business.CRE
             if (this.LogWorkingSetKey.Length > 0 && this.workingSet.Contains(this.LogWorkingSetKey))
             {
                 this._logMessage = this.workingSet.GetValue(this.LogWorkingSetKey).ToString();
+                this._logDetail = null;
+                this._logDetailStyleSheetId = null;
 
                 //*****************************************************
                 //	Retrieve the log details from working set

@@ -271,7 +271,7 @@ namespace Sage.Business.CRE
         {
             string Ret = "";
 
-            if( (value == System.DBNull.Value && bForMemorySet) )
+            if (value == System.DBNull.Value)
             {
                 Ret = string.Format(nullFormat, keySeg);                
             }

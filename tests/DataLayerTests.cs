@@ -125,6 +125,10 @@ namespace Sage.Business.CRE.Tests
 			Assert.Throws<RowColumnException>(() => row["Code"] = "A1");
 			row["Code"] = "C1";
 			Assert.Equal("C1", row["Code"]);
+
+			Db.Run("UPDATE dl_job SET Qty = NULL");
+			DataTable twoPart = Unique(new WorkingSet(), agent => agent.KeySegments.AddRange(new[] { "Code", "Qty" }));
+			Assert.Throws<RowColumnException>(() => twoPart.NewRow()["Code"] = "A1");
 		}
 
 		[Fact]

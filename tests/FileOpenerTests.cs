@@ -88,6 +88,8 @@ namespace Sage.Business.CRE.Tests
 			Assert.False(opener.GetFileCreated);
 			Assert.Throws<ArgumentOutOfRangeException>(() => opener.ValidateFileType("GL.DAT", 3));
 			opener.ReleaseFiles();
+			// Opening it twice left no handle behind
+			File.Open(Path.Combine(_folder, "NEW.DAT"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 		}
 	}
 }
