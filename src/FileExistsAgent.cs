@@ -66,18 +66,18 @@ namespace Sage.Business.CRE
 			//
 			inputParams.Add("@filename",FileName);
 			inputParams.Add("@extension",FileExtension);
-            Hashtable yld = es.ExecuteAndReturn("DataFolderConfigurationService:FileExistsNonCorruptOnly", inputParams, new string[]{"FileExists"});
+            Hashtable returnValues = es.ExecuteAndReturn("DataFolderConfigurationService:FileExistsNonCorruptOnly", inputParams, new string[]{"FileExists"});
             // The service reports a count, and only a value equal to boxed 0 means absent, so a
             // null result throws here.
-            blFileExists = !(yld["FileExists"].Equals(0));
+            blFileExists = !(returnValues["FileExists"].Equals(0));
 
 			// The corrupt-file query runs only when no sound copy was found, and a corrupt copy
 			// still makes FileExists true.
 			if(!blFileExists)
 			{
-				yld.Clear();
-                yld = es.ExecuteAndReturn("DataFolderConfigurationService:FileExistsCorruptOnly", inputParams, new string[] { "FileExists" });
-                blFileExistsAndIsCorrupted = !(yld["FileExists"].Equals(0));
+				returnValues.Clear();
+                returnValues = es.ExecuteAndReturn("DataFolderConfigurationService:FileExistsCorruptOnly", inputParams, new string[] { "FileExists" });
+                blFileExistsAndIsCorrupted = !(returnValues["FileExists"].Equals(0));
 			}
 
 			//

@@ -27,7 +27,7 @@ namespace Sage.Business.CRE
             _childTable = table;
 
             // add extended property FOCUS_ROW to ParentTable
-            AddExtendedPropertytoParents(FOCUS_ROW);
+            AddExtendedPropertyToParents(FOCUS_ROW);
 
             // attach to the new row event
             _childTable.TableNewRow += new System.Data.DataTableNewRowEventHandler(_childTable_TableNewRow);
@@ -91,7 +91,7 @@ namespace Sage.Business.CRE
         }
 
         // adds a user defined property to each parent table's ExtendedProperties
-        private void AddExtendedPropertytoParents(string property)
+        private void AddExtendedPropertyToParents(string property)
         {        // for all parent tables in this table
             foreach (System.Data.Constraint c in _childTable.Constraints)
             {

@@ -69,7 +69,7 @@ namespace Sage.Business.CRE
             }
         }
 
-        private void ValidateUniqueKey(System.Data.DataRow row, System.Data.DataRowAction action, System.Data.DataColumnChangeEventArgs colChangeEvents)
+        private void ValidateUniqueKey(System.Data.DataRow row, System.Data.DataRowAction action, System.Data.DataColumnChangeEventArgs colChangeEventArgs)
         {
             StringCollection keySegments = GetKeySegments();
 
@@ -80,7 +80,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	Check to see if memory is unique
 			//*****************************************************
-                string filter = BuildWhereClause(keySegments, row, colChangeEvents, true);
+                string filter = BuildWhereClause(keySegments, row, colChangeEventArgs, true);
                 System.Data.DataRow[] foundRows = row.Table.Select(filter);
                 if (foundRows.Length == 1)
 				{
@@ -97,7 +97,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	For the client-server environment, check for duplicate in database
 			//*****************************************************
-                if (unique && KeyHasBeenModified(keySegments, row, colChangeEvents) && !this.InMemoryTableValidationOnly)
+                if (unique && KeyHasBeenModified(keySegments, row, colChangeEventArgs) && !this.InMemoryTableValidationOnly)
                 {
 			//*****************************************************
 			//	Check current memory for one that is deleted
@@ -112,7 +112,7 @@ namespace Sage.Business.CRE
                         //*****************************************************
                         if (Command.Length > 0)
                         {
-                            System.Collections.Hashtable hash = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, Command), PrepareInputParams(row, colChangeEvents), new string[] { ReturnParamName });
+                            System.Collections.Hashtable hash = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, Command), PrepareInputParams(row, colChangeEventArgs), new string[] { ReturnParamName });
                             System.Int16 count = (System.Int16)Convert.ToInt16(hash[ReturnParamName]);
                             if (count > 0)
                             {
@@ -124,7 +124,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	Query the database
 			//*****************************************************
-                            string SQL = string.Format("SELECT COUNT({0}) FROM {1} WHERE {2}", keySegments[0], this.SourceTableName, BuildWhereClause(keySegments, row, colChangeEvents, false));
+                            string SQL = string.Format("SELECT COUNT({0}) FROM {1} WHERE {2}", keySegments[0], this.SourceTableName, BuildWhereClause(keySegments, row, colChangeEventArgs, false));
                             System.Collections.Hashtable hashDataSet = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, SQL), new string[] { "NewDataTable" });
                             System.Data.DataTable returnTable = (System.Data.DataTable)hashDataSet["NewDataTable"];
 
@@ -144,7 +144,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	Create a RowException
 			//*****************************************************
-                    Sage.Data.AOF.RowColumnException rowException = new Sage.Data.AOF.RowColumnException(row, colChangeEvents.Column.ColumnName, "A unique key value is required", action);
+                    Sage.Data.AOF.RowColumnException rowException = new Sage.Data.AOF.RowColumnException(row, colChangeEventArgs.Column.ColumnName, "A unique key value is required", action);
                     this.workingSet.MessageBoard(WorkingSetScope.DataPipe).SendMessage(new Sage.Messaging.MessageTypeDescriptor("Validator").Xml, rowException);
                     throw rowException;
                 }
@@ -158,7 +158,7 @@ namespace Sage.Business.CRE
             return keyColumnList.Contains(columnName);
         }
 
-        private bool AllRequiredKeySegmentsAreSpecified(System.Collections.Specialized.StringCollection keySegments, System.Data.DataRow row, System.Data.DataColumnChangeEventArgs colChangeEvents)
+        private bool AllRequiredKeySegmentsAreSpecified(System.Collections.Specialized.StringCollection keySegments, System.Data.DataRow row, System.Data.DataColumnChangeEventArgs colChangeEventArgs)
         {
             bool Ret = true;
 			//*****************************************************
@@ -169,9 +169,9 @@ namespace Sage.Business.CRE
                 Sage.Data.MetaData.IDataField field = this.MetaDataTable[segment];
                 if ( (field != null && field.Required) || _additionalRequiredKeySegments.Contains(segment)) 
                 {
-                    if (segment == colChangeEvents.Column.ColumnName)
+                    if (segment == colChangeEventArgs.Column.ColumnName)
                     {
-                        if (colChangeEvents.ProposedValue == DBNull.Value || colChangeEvents.ProposedValue == null || colChangeEvents.ProposedValue.ToString().Length == 0)
+                        if (colChangeEventArgs.ProposedValue == DBNull.Value || colChangeEventArgs.ProposedValue == null || colChangeEventArgs.ProposedValue.ToString().Length == 0)
                         {
                             Ret = false;
                         }
@@ -234,15 +234,15 @@ namespace Sage.Business.CRE
         private string BuildWhereClause(
             System.Collections.Specialized.StringCollection keySegments,
             System.Data.DataRow currentRow,
-            System.Data.DataColumnChangeEventArgs colChangeEvents,
+            System.Data.DataColumnChangeEventArgs colChangeEventArgs,
             bool bForMemorySet )
         {
             string proposedKeySegment = "";
             string Ret = "";
 
-            if (colChangeEvents != null)
+            if (colChangeEventArgs != null)
             {
-                proposedKeySegment = colChangeEvents.Column.ColumnName;
+                proposedKeySegment = colChangeEventArgs.Column.ColumnName;
             }
 
             System.Collections.Specialized.StringCollection parts = new StringCollection();
@@ -250,7 +250,7 @@ namespace Sage.Business.CRE
             {
                 if (keySeg == proposedKeySegment)
                 {
-                    parts.Add(this.BuildStatement(keySeg, currentRow, colChangeEvents.ProposedValue, bForMemorySet));
+                    parts.Add(this.BuildStatement(keySeg, currentRow, colChangeEventArgs.ProposedValue, bForMemorySet));
                 }
                 else
                 {
@@ -337,7 +337,7 @@ namespace Sage.Business.CRE
             return Ret;
         }
 
-        private System.Collections.Hashtable PrepareInputParams(System.Data.DataRow currentRow, System.Data.DataColumnChangeEventArgs colChangeEvent)
+        private System.Collections.Hashtable PrepareInputParams(System.Data.DataRow currentRow, System.Data.DataColumnChangeEventArgs colChangeEventArgs)
         {
             System.Collections.Hashtable inputHash = new System.Collections.Hashtable();
             foreach (object hashKey in this.ParameterMap.Keys)
@@ -346,9 +346,9 @@ namespace Sage.Business.CRE
                 string commandParameter = (string)this.ParameterMap[hashKey];
 
                 object value;
-                if (colChangeEvent != null && colChangeEvent.Column.ColumnName == rowColumnName)
+                if (colChangeEventArgs != null && colChangeEventArgs.Column.ColumnName == rowColumnName)
                 {
-                    value = colChangeEvent.ProposedValue;
+                    value = colChangeEventArgs.ProposedValue;
                 }
                 else
                 {
