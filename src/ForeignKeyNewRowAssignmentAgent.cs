@@ -69,7 +69,7 @@ namespace Sage.Business.CRE
                         if (fkc.RelatedTable.ExtendedProperties.ContainsKey(FOCUS_ROW) && fkc.RelatedTable.ExtendedProperties[FOCUS_ROW] != null)
                         {
                             //found single Foreign Key Constraint
-                            if (fkc.Columns.GetLength(0) == 1)
+                            if (fkc.Columns.Length == 1)
                                 // assign foreign key column its parent row value
                                 e.Row[fkc.Columns[0]] = ((DataRow)fkc.RelatedTable.ExtendedProperties[FOCUS_ROW])[fkc.RelatedColumns[0]];
                         }

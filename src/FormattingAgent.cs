@@ -167,8 +167,7 @@ namespace Sage.Business.CRE
 					{
 						try
 						{
-							bool b = Convert.ToBoolean(irp.Value);
-							if(b)
+							if(Convert.ToBoolean(irp.Value))
 							{
 								bUndo = true;
 								break;

@@ -239,7 +239,7 @@ namespace Sage.Business.CRE
 					{
 						// Grab the properties out of the settings string that have matching properties on our current settings instance.
 						if (oPI.GetCustomAttributes(typeof(XmlIgnoreAttribute), true).Length == 0)
-							theObject.GetType().GetProperty(oPI.Name).SetValue(theObject, oPI.GetValue(obj, null), null);
+							oType.GetProperty(oPI.Name).SetValue(theObject, oPI.GetValue(obj, null), null);
 					}
 				}
 			}

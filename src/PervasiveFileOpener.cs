@@ -190,7 +190,7 @@ namespace Sage.Business.CRE
 		{
 			// Closes only nonzero file numbers, then clears the table even for entries that were
 			// never closed.
-			IDictionaryEnumerator enumerator = _fileInformation.GetEnumerator();;
+			IDictionaryEnumerator enumerator = _fileInformation.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				short nFileNum = (short) enumerator.Value;
@@ -215,7 +215,7 @@ namespace Sage.Business.CRE
 		/// </summary>
 		public int GetFileNumberForFileName(string strFileName)
 		{
-			IDictionaryEnumerator enumerator = _fileInformation.GetEnumerator();;
+			IDictionaryEnumerator enumerator = _fileInformation.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				string strKeyName = (string)enumerator.Key;

@@ -82,7 +82,7 @@ namespace Sage.Business.CRE
             if (workingSet.Contains(this._dataTableEventControllerName))
             {
                 this._throwException = false;
-                DataTableEventController eventController = ((DataTableEventController)workingSet.GetValue(this._dataTableEventControllerName));
+                DataTableEventController eventController = (DataTableEventController)workingSet.GetValue(this._dataTableEventControllerName);
                 eventController.RowChangingHandler().RowChangingOrChanged += new DataRowChangeEventHandler(this.table_RowChanging);
             }
             else

@@ -358,9 +358,7 @@ namespace Sage.Business.CRE
                 sortString += " ASC";
             }
 
-            System.Data.DataView dv = new System.Data.DataView(dt, "", sortString, DataViewRowState.Unchanged | DataViewRowState.Added | DataViewRowState.Deleted | DataViewRowState.ModifiedCurrent);
-
-            return dv;
+            return new System.Data.DataView(dt, "", sortString, DataViewRowState.Unchanged | DataViewRowState.Added | DataViewRowState.Deleted | DataViewRowState.ModifiedCurrent);
 
         }
 

@@ -113,7 +113,7 @@ namespace Sage.Business.CRE
                         if (Command.Length > 0)
                         {
                             System.Collections.Hashtable hash = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, Command), PrepareInputParams(row, colChangeEventArgs), new string[] { ReturnParamName });
-                            System.Int16 count = (System.Int16)Convert.ToInt16(hash[ReturnParamName]);
+                            System.Int16 count = Convert.ToInt16(hash[ReturnParamName]);
                             if (count > 0)
                             {
                                 unique = false;
