@@ -23,7 +23,7 @@ namespace Sage.Business.CRE
         private System.Collections.Specialized.StringCollection _keySegments = new System.Collections.Specialized.StringCollection();
         private System.Collections.Specialized.StringCollection _additionalRequiredKeySegments = new System.Collections.Specialized.StringCollection();
 
-        private string _service = "RAW_DB_COMMANDS";
+        private string _service = DataAccessor.RawCommandsGroup;
         private string _command = "";
         private System.Collections.Hashtable _parameterMap = new System.Collections.Hashtable();
         private string _returnParamName = "";
@@ -514,7 +514,7 @@ namespace Sage.Business.CRE
 			set {
                 if (value == null || value.Length == 0)
                 {
-                    _service = "RAW_DB_COMMANDS";
+                    _service = DataAccessor.RawCommandsGroup;
                 }
                 else
                 {
