@@ -80,7 +80,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	Check to see if memory is unique
 			//*****************************************************
-                string filter = BuildWhereClause(keySegments, row, colChangeEventArgs, true);
+                string filter = BuildWhereClause(keySegments, row, colChangeEventArgs);
                 System.Data.DataRow[] foundRows = row.Table.Select(filter);
                 if (foundRows.Length == 1)
 				{
@@ -124,7 +124,7 @@ namespace Sage.Business.CRE
 			//*****************************************************
 			//	Query the database
 			//*****************************************************
-                            string SQL = string.Format("SELECT COUNT({0}) FROM {1} WHERE {2}", keySegments[0], this.SourceTableName, BuildWhereClause(keySegments, row, colChangeEventArgs, false));
+                            string SQL = string.Format("SELECT COUNT({0}) FROM {1} WHERE {2}", keySegments[0], this.SourceTableName, filter);
                             System.Collections.Hashtable hashDataSet = ES.ExecuteAndReturn(string.Format("{0}:{1}", Service, SQL), new string[] { "NewDataTable" });
                             System.Data.DataTable returnTable = (System.Data.DataTable)hashDataSet["NewDataTable"];
 
@@ -234,8 +234,7 @@ namespace Sage.Business.CRE
         private string BuildWhereClause(
             System.Collections.Specialized.StringCollection keySegments,
             System.Data.DataRow currentRow,
-            System.Data.DataColumnChangeEventArgs colChangeEventArgs,
-            bool bForMemorySet )
+            System.Data.DataColumnChangeEventArgs colChangeEventArgs)
         {
             string proposedKeySegment = "";
             string Ret = "";
@@ -250,11 +249,11 @@ namespace Sage.Business.CRE
             {
                 if (keySeg == proposedKeySegment)
                 {
-                    parts.Add(this.BuildStatement(keySeg, currentRow, colChangeEventArgs.ProposedValue, bForMemorySet));
+                    parts.Add(this.BuildStatement(keySeg, currentRow, colChangeEventArgs.ProposedValue));
                 }
                 else
                 {
-                    parts.Add(this.BuildStatement(keySeg, currentRow, currentRow[keySeg], bForMemorySet));
+                    parts.Add(this.BuildStatement(keySeg, currentRow, currentRow[keySeg]));
                 }
             }
 
@@ -267,7 +266,7 @@ namespace Sage.Business.CRE
             return Ret;
         }
 
-        private string BuildStatement(string keySeg, System.Data.DataRow currentRow, object value, bool bForMemorySet)
+        private string BuildStatement(string keySeg, System.Data.DataRow currentRow, object value)
         {
             string Ret = "";
 
